@@ -24,7 +24,7 @@ namespace Brabenex.Tests
             "{\"Name\":\"Hall Lamp\",\"SkuType\":\"Lamp\",\"SegmentNums\":1,\"SkuId\":\"H6101\",\"Hostname\":\"127.0.0.3\",\"DeviceId\":\"AA:03\",\"IsUdpOnline\":false,\"BleVersionSoft\":\"1.00.00\",\"IsRzOn\":0,\"IsOn\":0}]";
 
         private readonly string devicesFile = Path.GetTempFileName();
-        private readonly Process desktop;
+        private Process desktop;
         private readonly UdpClient desk = Light("127.0.0.1");
         private readonly UdpClient panel = Light("127.0.0.2");
         private readonly ConnectBrabenex brabenex = new ConnectBrabenex();
@@ -32,6 +32,11 @@ namespace Brabenex.Tests
         public ConnectBrabenexTests()
         {
             File.WriteAllText(devicesFile, Devices);
+            StartDesktop();
+        }
+
+        private void StartDesktop()
+        {
             var baseDir = AppDomain.CurrentDomain.BaseDirectory;
             desktop = Process.Start(new ProcessStartInfo(Path.Combine(baseDir, "BrabenexDesktop"),
                 "\"" + Path.Combine(baseDir, "BrabenexDesktop.exe") + "\" " + DesktopGuid + " \"" + devicesFile + "\"")
@@ -97,6 +102,16 @@ namespace Brabenex.Tests
 
             StopDesktop();
             Assert.Equal((int)ResponseCode.START_ERROR, new ConnectBrabenex().InitConnect(DesktopGuid));
+        }
+
+        [Fact]
+        public void CallsGoOnOverANewPipeAfterTheDesktopAppRestarts()
+        {
+            brabenex.InitConnect(DesktopGuid);
+            StopDesktop();
+            File.WriteAllText(devicesFile, Devices.Replace("Wall Panel", "Window Panel"));
+            StartDesktop();
+            Assert.Contains("\"Name\":\"Window Panel\"", brabenex.GetDeviceBaseInfo());
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for the desktop app, a host program that can't be had here. It serves the pipe
 // BrabenexDesktopPipe to each ConnectBrabenex that connects, and answers the login and the
-// device list. Usage: mono BrabenexDesktop.exe GUID DEVICES_FILE
+// device list. Usage: BrabenexDesktop BrabenexDesktop.exe GUID DEVICES_FILE, where the first is the copy
+// of mono that the build puts beside the exe, so that the process goes by the name BrabenexDesktop.
 using System;
 using System.IO;
 using System.IO.Pipes;

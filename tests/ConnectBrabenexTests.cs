@@ -88,7 +88,7 @@ namespace Brabenex.Tests
             }
         }
 
-        private static string Code(ResponseCode code)
+        internal static string Code(ResponseCode code)
         {
             return ((int)code).ToString();
         }
@@ -206,7 +206,7 @@ namespace Brabenex.Tests
         public void EveryCallBeforeInitConnectIsPipeClientError()
         {
             var brabenex = new ConnectBrabenex();
-            var pipeClientError = ((int)ResponseCode.PIPECLIENT_ERROR).ToString();
+            var pipeClientError = ConnectBrabenexTests.Code(ResponseCode.PIPECLIENT_ERROR);
             Assert.Equal(pipeClientError, brabenex.DeviceSwitchControl("Desk Light", 1));
             Assert.Equal(pipeClientError, brabenex.DeviceColorControl("Desk Light", 1, 2, 3));
             Assert.Equal(pipeClientError, brabenex.DeviceSegmentsColor("Desk Light", "#FF0000", 1));

@@ -150,6 +150,11 @@ namespace Brabenex.Tests
             Assert.Equal(colorwc, Received(desk));
             Assert.Equal(colorwc, Received(panel));
             Assert.Equal(Code(ResponseCode.SKUNAME_ERROR), brabenex.DeviceColorControl("No Such Light", 255, 0, 16));
+
+            File.WriteAllText(devicesFile, "[]");
+            var noDevices = new ConnectBrabenex();
+            Assert.Equal((int)ResponseCode.SUCCESS, noDevices.InitConnect(DesktopGuid));
+            Assert.Equal(Code(ResponseCode.SKUNAME_ERROR), noDevices.DeviceColorControl("Desk Light", 255, 0, 16));
         }
 
         [Fact]
@@ -173,12 +178,27 @@ namespace Brabenex.Tests
             // Gradient on, 3 segments: the two colours, then black for the missing third.
             Assert.Equal(new byte[] { 0xBB, 0x00, 0x0B, 0xB0, 0x01, 0x03, 0xFF, 0x00, 0x00, 0x00, 0xFF, 0x00, 0x00, 0x00, 0x00, 0x02 },
                 ReceivedFrame(desk));
+
+            // A second light of the same SKU that is off is switched on too.
+            File.WriteAllText(devicesFile, Devices.Replace("\"H6609\"", "\"H6100\"").Replace("\"IsOn\":1", "\"IsOn\":0"));
+            brabenex.InitConnect(DesktopGuid);
+            Assert.Equal(Code(ResponseCode.SUCCESS), brabenex.DeviceSegmentsColor("Desk Light,Wall Panel", "#FF0000", 1));
+            Assert.Equal("{\"turn\":{\"val\":1}}", Received(panel));
         }
 
         [Fact]
-        public void DeviceSegmentsColorSendsTheH6609FrameForMoreColoursThanSegments()
+        public void DeviceSegmentsColorSendsTheH6609Frames()
         {
             brabenex.InitConnect(DesktopGuid);
+            Assert.Equal(Code(ResponseCode.SUCCESS), brabenex.DeviceSegmentsColor("Wall Panel", "#FF0000,#00FF00,#0000FF", 1));
+            // No more colours than its 10 segments: 11 entries with the order's flags, the last one
+            // repeating the first colour.
+            var tenSegments = ReceivedFrame(panel);
+            Assert.Equal(new byte[] { 0xBB, 0x00, 0x2E, 0xB4, 0x00, 11, 0xFF, 0, 0, 2, 0, 0xFF, 0, 2, 0, 0, 0xFF, 5, 0, 0, 0, 1 },
+                tenSegments.Take(22));
+            Assert.Equal(new byte[] { 0xFF, 0, 0, 1 }, tenSegments.Skip(6 + 10 * 4).Take(4));
+            Assert.Equal(0, tenSegments.Aggregate(0, (x, b) => x ^ b));
+
             var colours = string.Join(",", Enumerable.Repeat("#102030", 11));
             Assert.Equal(Code(ResponseCode.SUCCESS), brabenex.DeviceSegmentsColor("Wall Panel", colours, 1));
 

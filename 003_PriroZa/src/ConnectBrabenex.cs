@@ -43,7 +43,7 @@ namespace PriroZa
                     }
                     return (int)ResponseCode.SUCCESS;
                 }
-                pipeClient =new PipeClient(".", "BrabenexPipe");
+                pipeClient =new PipeClient(".", "BrabenexDesktopPipe");
                 var  executionName = "BrabenexPipe";
                 var sendToPipeClientInfo = new PipeSendInfo()
                 {
@@ -223,8 +223,8 @@ namespace PriroZa
                     B= (byte)b,
                 };
 
-                // With no device list loaded this does nothing and still returns SUCCESS.
-                if (connectDevices != null && connectDevices.deviceAllInfos != null)
+                // With no device list loaded every name is unknown.
+                if (connectDevices != null)
                 {
                     // A comma-separated list; a trailing comma is ignored. It stops at the first
                     // unknown or offline name, so earlier lights may already have changed colour.
@@ -366,7 +366,7 @@ namespace PriroZa
                         return ((int)ResponseCode.COLOR_INFO_ERROR).ToString();
                     }
                 }
-                if (connectDevices != null && connectDevices.deviceAllInfos != null)
+                if (connectDevices != null)
                 {
                     var skuNames = skuName.Split(',')?.ToList();
                     if (skuNames == null)

@@ -32,7 +32,7 @@ namespace PriroZa
         private PipeClient Client { get; set; }
         public List<DeviceInfoByThird> deviceAllInfos { get; set; }
         /// <summary>
-        /// SKUs already switched on by ThirdSendColor, so later colour sends skip the switch-on
+        /// Devices already switched on by ThirdSendColor, so later colour sends skip the switch-on
         /// packet; both lists are reset whenever the device list is reloaded.
         /// </summary>
         private List<string> isOnDevice = new List<string>();
@@ -48,9 +48,10 @@ namespace PriroZa
         /// </summary>
         public async  Task GetAllDeciceInfo()
         {
+            var isRunning = isNeed;
             try
             {
-                if (!isNeed)
+                if (!isRunning)
                 {
                     // The flag is cleared in finally, so a failed request or bad JSON still lets
                     // the next call through.
@@ -77,7 +78,10 @@ namespace PriroZa
             }
             finally
             {
-                isNeed = false;
+                if (!isRunning)
+                {
+                    isNeed = false;
+                }
             }
         }
 
@@ -134,33 +138,31 @@ namespace PriroZa
             }
             try
             {
-                // The device is switched on once per SKU per device-list load, and only if the
-                // cached state reports it off.
-                if (isOnDevice==null|| !isOnDevice.Contains(deviceReqDto.SkuId))
+                // The device is switched on once per device-list load, and only if the cached
+                // state reports it off; a switch-on that fails to send is tried again next time.
+                if (isOnDevice==null|| !isOnDevice.Contains(deviceReqDto.DeviceId))
                 {
                     if (!deviceReqDto.IsOn)
                     {
                         // Must come before the colour frame, otherwise a light that is off would
                         // ignore it.
-                        ThirdControlSwitch(deviceReqDto, true);
-                        if (!isOnDevice.Contains(deviceReqDto.SkuId))
+                        if (ThirdControlSwitch(deviceReqDto, true) == (int)ResponseCode.SUCCESS && !isOnDevice.Contains(deviceReqDto.DeviceId))
                         {
-                             isOnDevice.Add(deviceReqDto.SkuId);
+                             isOnDevice.Add(deviceReqDto.DeviceId);
                         }
                     }
                 }
 
                
-                    // Same once-per-SKU rule for the segment mode, which is toggled with the 0xB1
+                    // Same once-per-device rule for the segment mode, which is toggled with the 0xB1
                     // frame.
-                    if (isRzOnDevice == null || !isRzOnDevice.Contains(deviceReqDto.SkuId))
+                    if (isRzOnDevice == null || !isRzOnDevice.Contains(deviceReqDto.DeviceId))
                     {
                         if (!deviceReqDto.IsRZOn)
                         {
-                            ControlRZSwitch(deviceReqDto, true);
-                            if (!isRzOnDevice.Contains(deviceReqDto.SkuId))
+                            if (ControlRZSwitch(deviceReqDto, true) == (int)ResponseCode.SUCCESS && !isRzOnDevice.Contains(deviceReqDto.DeviceId))
                             {
-                                isRzOnDevice.Add(deviceReqDto.SkuId);
+                                isRzOnDevice.Add(deviceReqDto.DeviceId);
                             }
                         }
                     }
@@ -245,9 +247,9 @@ namespace PriroZa
         void SendThirdNewRazerColor(DeviceReqDto deviceReqDto,int segmentNums,string bleVersionHard)
         {
             int Num = segmentNums;
-            List<int> order = new List<int>();
-            // With no more colours than segments, order stays empty and the guard below returns,
-            // so nothing is sent.
+            // With no more colours than segments, Num stays segmentNums and this order gives the
+            // flag bytes of the 10-segment frame.
+            List<int> order = new List<int> { 2, 2, 5, 3, 3, 5, 2, 5, 3, 3, 3 };
             if (deviceReqDto.Segments.Count <= segmentNums)
             {
                 Num = segmentNums;
@@ -271,14 +273,12 @@ namespace PriroZa
 
             }
 
-            // Reached with an empty order whenever the first branch ran.
             if (order==null|| order.Count < 1)
                 return;
 
             List<byte> RAZER_NEW_CMD = new List<byte>();
             RAZER_NEW_CMD.Add((byte)(_gradientOffSkus.Contains(deviceReqDto.SkuId ?? "")?0:1));
-            // Num is never 10 for these two SKUs; it is 42, 28 or 36 here, so this branch does not
-            // run.
+            // Ten segments take 11 entries, the last repeating the first.
             if(Num == 10)
             {
                 RAZER_NEW_CMD.Add((byte)(Num+1));

@@ -15,12 +15,14 @@ namespace PriroZa
         private static NamedPipeClient clientPipe { get; set; }
         private static Dictionary<string, string> clientResvice = new Dictionary<string, string>();
         private string receivedString = "";
+        private readonly Decoder decoder = Encoding.UTF8.GetDecoder();
         /// <summary>
         /// The pipe and the reply table are static, so every instance shares one connection and one
-        /// set of pending results.
+        /// set of pending results; a new instance closes the earlier pipe before it opens its own.
         /// </summary>
         public PipeClient(string serverName, string pipeName)
         {
+            ClosePipeName();
             clientPipe = new NamedPipeClient();
             // This is a large receive buffer, because a device list reply can be long.
             clientPipe.ReceiveBufferSize = 4096000;
@@ -42,7 +44,8 @@ namespace PriroZa
                 }
             };
             clientPipe.Setup(new TouchSocketConfig()
-                 .SetPipeName("BrabenexDesktopPipe")
+                 .SetPipeServer(serverName)
+                 .SetPipeName(pipeName)
                  .ConfigureContainer(a =>
                  {
                  }));
@@ -50,9 +53,10 @@ namespace PriroZa
             {
                 try
                 {
-                    // Each received block is decoded as UTF-8 on its own, so a reply may arrive as
-                    // several partial JSON pieces.
-                    string jsonString = Encoding.UTF8.GetString(byteBlock.Buffer, 0, byteBlock.Len);
+                    // The blocks go through one UTF-8 decoder, so a character split between blocks
+                    // stays whole; a reply may still arrive as several partial JSON pieces.
+                    char[] chars = new char[decoder.GetCharCount(byteBlock.Buffer, 0, byteBlock.Len)];
+                    string jsonString = new string(chars, 0, decoder.GetChars(byteBlock.Buffer, 0, byteBlock.Len, chars, 0));
                     if (jsonString.Contains("ExecutionName"))
                     {
                         // A device list reply starts a new accumulated string. It is parsed only
@@ -126,12 +130,15 @@ namespace PriroZa
             // seconds.
             for (int i = 0; i < 100; i++)//然后最多会等待5秒钟时间后返回
             {
-                if (clientResvice.ContainsKey(ExecutionName))
+                lock (clientResvice)
                 {
-                    string re = clientResvice[ExecutionName];
-                    if (!string.IsNullOrEmpty(re))
+                    if (clientResvice.ContainsKey(ExecutionName))
                     {
-                        return re;
+                        string re = clientResvice[ExecutionName];
+                        if (!string.IsNullOrEmpty(re))
+                        {
+                            return re;
+                        }
                     }
                 }
                 Thread.Sleep(i);
@@ -167,13 +174,16 @@ namespace PriroZa
         private void SetResultInfo(string key, string value)
         {
             if(string.IsNullOrEmpty(key)) { return; }
-            if (clientResvice.ContainsKey(key))
+            lock (clientResvice)
             {
-                clientResvice[key] = value;
-            }
-            else
-            {
-                clientResvice.Add(key, value);
+                if (clientResvice.ContainsKey(key))
+                {
+                    clientResvice[key] = value;
+                }
+                else
+                {
+                    clientResvice.Add(key, value);
+                }
             }
         }
     }

@@ -7,6 +7,13 @@ namespace TouchSocket.Core
     public class TouchSocketConfig
     {
         public string PipeName { get; private set; }
+        public string PipeServer { get; private set; }
+
+        public TouchSocketConfig SetPipeServer(string pipeServer)
+        {
+            PipeServer = pipeServer;
+            return this;
+        }
 
         public TouchSocketConfig SetPipeName(string pipeName)
         {

@@ -15,6 +15,7 @@ namespace TouchSocket.NamedPipe
     {
         private const int ConnectTimeout = 3000;
         private readonly object gate = new object();
+        private string pipeServer;
         private string pipeName;
         private NamedPipeClientStream pipe;
 
@@ -34,12 +35,13 @@ namespace TouchSocket.NamedPipe
 
         public void Setup(TouchSocketConfig config)
         {
+            pipeServer = config.PipeServer;
             pipeName = config.PipeName;
         }
 
         /// <summary>
-        /// Opens the pipe on this machine and starts reading; throws TimeoutException when no such pipe
-        /// answers in time. A client that is online stays as it is.
+        /// Opens the pipe on its server ("." for this machine) and starts reading; throws TimeoutException
+        /// when no such pipe answers in time. A client that is online stays as it is.
         /// </summary>
         public void Connect()
         {
@@ -50,7 +52,7 @@ namespace TouchSocket.NamedPipe
                     return;
                 }
                 Connecting?.Invoke(this, EventArgs.Empty);
-                var stream = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                var stream = new NamedPipeClientStream(pipeServer, pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 try
                 {
                     stream.Connect(ConnectTimeout);

@@ -259,8 +259,6 @@ namespace PriroZa
              order = new List<int> { 2, 2, 5, 3, 3, 5, 2, 5, 3, 3, 3 ,2,2,2,2,2,2};
             } else
             {
-               order = new List<int> { 2, 2, 5, 3, 3, 5, 2, 5, 3, 3, 3 };
-
                 if(bleVersionHard == "3.05.00")
                 {
                     order = new List<int> { 2, 2, 4, 2, 2, 4, 2, 4, 2, 2, 2 };

@@ -55,7 +55,7 @@ namespace PriroZa
                 {
                     // The blocks go through one UTF-8 decoder, so a character split between blocks
                     // stays whole; a reply may still arrive as several partial JSON pieces.
-                    char[] chars = new char[decoder.GetCharCount(byteBlock.Buffer, 0, byteBlock.Len)];
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(byteBlock.Len)];
                     string jsonString = new string(chars, 0, decoder.GetChars(byteBlock.Buffer, 0, byteBlock.Len, chars, 0));
                     if (jsonString.Contains("ExecutionName"))
                     {

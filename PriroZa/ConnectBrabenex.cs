@@ -39,7 +39,7 @@ namespace PriroZa
                 {
                     if(connectDevices!= null)
                     {
-                        connectDevices.GetAllDeciceInfo();
+                        connectDevices.GetAllDeviceInfo();
                     }
                     return (int)ResponseCode.SUCCESS;
                 }
@@ -59,11 +59,11 @@ namespace PriroZa
                 // next call tries again from the start.
                 if (info=="0")
                 {
-                    connectDevices.GetAllDeciceInfo();
+                    connectDevices.GetAllDeviceInfo();
                     return (int)ResponseCode.SUCCESS;
                 }    else
                 {
-                    pipeClient.ClosePipeName();
+                    pipeClient.ClosePipe();
                     pipeClient = null;
                     return (int)ResponseCode.LOGIN_ERROR;
                 }
@@ -74,7 +74,7 @@ namespace PriroZa
                 // after a successful login.
                 if(pipeClient != null)
                 {
-                    pipeClient.ClosePipeName();
+                    pipeClient.ClosePipe();
                     pipeClient = null;
                 }
                 return (int)ResponseCode.NINE_ERROR;
@@ -107,14 +107,14 @@ namespace PriroZa
                 }
 
                 // Despite its name, isOff 0 means switch off and any other value means switch on.
-                var IsOn = isOff == 0 ? false : true;
+                var isOn = isOff == 0 ? false : true;
 
                 var responseCode = connectDevices.ThirdControlSwitch(new DeviceReqDto()
                 {
                     DeviceId = deviceInfo.DeviceId,
                     Hostname = deviceInfo.Hostname,
-                    IsOn = IsOn,
-                }, IsOn); 
+                    IsOn = isOn,
+                }, isOn); 
                 return responseCode.ToString();
             }
             catch(Exception ex)
@@ -146,13 +146,13 @@ namespace PriroZa
                     }
                 }
 
-                var IsOn = isOff == 0 ? false : true;
+                var isOn = isOff == 0 ? false : true;
                 var responseCode = connectDevices.ControlRZSwitch(new DeviceReqDto()
                 {
                     DeviceId = deviceInfo.DeviceId,
                     Hostname = deviceInfo.Hostname,
-                    IsOn = IsOn,
-                }, IsOn);
+                    IsOn = isOn,
+                }, isOn);
                 return responseCode.ToString();
             }
             catch(Exception ex)
@@ -280,7 +280,7 @@ namespace PriroZa
                     return  ((int)ResponseCode.DEVICEID_ERROR).ToString();
                 }
                 // Blocks until the reload finishes, so the filter below sees fresh data.
-                connectDevices.GetAllDeciceInfo().Wait();
+                connectDevices.GetAllDeviceInfo().Wait();
 
                 // The names are not trimmed, so "a, b" will not match "b".
                 var skuNames = skuName.Split(',')?.ToList();
@@ -309,7 +309,7 @@ namespace PriroZa
                 {
                     return ((int)ResponseCode.PIPECLIENT_ERROR).ToString();
                 }
-                connectDevices.GetAllDeciceInfo().Wait();
+                connectDevices.GetAllDeviceInfo().Wait();
                 if (connectDevices?.deviceAllInfos == null || connectDevices?.deviceAllInfos.Count < 1)
                 {
                     // Returns an empty string rather than "[]" when no devices are known.
@@ -375,9 +375,9 @@ namespace PriroZa
                     }
                     // Unlike DeviceColorControl, offline devices are not skipped, and a trailing
                     // comma yields an empty name, which returns SKUNAME_ERROR.
-                    foreach (var skuItme in skuNames)
+                    foreach (var skuItem in skuNames)
                     {
-                        var deviceInfo = connectDevices.deviceAllInfos?.FirstOrDefault(f => f.Name == skuItme);
+                        var deviceInfo = connectDevices.deviceAllInfos?.FirstOrDefault(f => f.Name == skuItem);
                         if (deviceInfo != null)
                         {
                             connectDevices.ThirdSendColor(new DeviceReqDto()

@@ -28,7 +28,7 @@ namespace PriroZa
             "H610A", "H6056", "H6047", "H610B", "H6046", "H6608", "H6609", "H606A", "H6065", "H6066", "H6067", "H6061",
         };
         private int SEND_UNI_PORT = 4003;
-        private Boolean isNeed = false;
+        private Boolean isLoading = false;
         private PipeClient Client { get; set; }
         public List<DeviceInfoByThird> deviceAllInfos { get; set; }
         /// <summary>
@@ -46,16 +46,16 @@ namespace PriroZa
         /// Reloads the device list over the pipe; a call that arrives while another is in progress
         /// does nothing. The method has no await, so it runs synchronously.
         /// </summary>
-        public async  Task GetAllDeciceInfo()
+        public async  Task GetAllDeviceInfo()
         {
-            var isRunning = isNeed;
+            var isRunning = isLoading;
             try
             {
                 if (!isRunning)
                 {
                     // The flag is cleared in finally, so a failed request or bad JSON still lets
                     // the next call through.
-                    isNeed = true;
+                    isLoading = true;
                     string executionName = "DeviceAllInfo";
                     var sendToPipeClientInfo = new PipeSendInfo()
                     {
@@ -80,7 +80,7 @@ namespace PriroZa
             {
                 if (!isRunning)
                 {
-                    isNeed = false;
+                    isLoading = false;
                 }
             }
         }
@@ -177,9 +177,9 @@ namespace PriroZa
                }
 
 
-                int gradientOs = isGradientOff == 0 ? 0 : 1;
+                int gradientOn = isGradientOff == 0 ? 0 : 1;
                 var colors = new List<byte>();
-                colors.Add((byte)(_gradientOffSkus.Contains(deviceReqDto.SkuId ?? "")?0:gradientOs));
+                colors.Add((byte)(_gradientOffSkus.Contains(deviceReqDto.SkuId ?? "")?0:gradientOn));
                 // The segment count is cast to a byte, so more than 255 segments would wrap the
                 // count around.
                 colors.Add((byte)(segmentNums));
@@ -244,7 +244,7 @@ namespace PriroZa
         /// are supplied than segmentNums, the segment count and flag pattern depend on SKU and
         /// firmware version.
         /// </summary>
-        void SendThirdNewRazerColor(DeviceReqDto deviceReqDto,int segmentNums,string bleVersionHard)
+        void SendThirdNewRazerColor(DeviceReqDto deviceReqDto,int segmentNums,string bleVersionSoft)
         {
             int Num = segmentNums;
             // With no more colours than segments, Num stays segmentNums and this order gives the
@@ -259,7 +259,7 @@ namespace PriroZa
              order = new List<int> { 2, 2, 5, 3, 3, 5, 2, 5, 3, 3, 3 ,2,2,2,2,2,2};
             } else
             {
-                if(bleVersionHard == "3.05.00")
+                if(bleVersionSoft == "3.05.00")
                 {
                     order = new List<int> { 2, 2, 4, 2, 2, 4, 2, 4, 2, 2, 2 };
              Num = 28;
@@ -280,17 +280,17 @@ namespace PriroZa
             if(Num == 10)
             {
                 RAZER_NEW_CMD.Add((byte)(Num+1));
-                int isOrder = 0;
+                int orderIndex = 0;
                 for (int i = 1; i <= Num; i++)
                 {
                     var segment = deviceReqDto.Segments?.FirstOrDefault(x => x.RankIndex == i);
                     if (segment != null)
                     {
-                        var color = GetTestColorByString(segment.Color);
+                        var color = GetColorByString(segment.Color);
                         RAZER_NEW_CMD.Add(color.R);
                         RAZER_NEW_CMD.Add(color.G);
                         RAZER_NEW_CMD.Add(color.B);
-                                        RAZER_NEW_CMD.Add((byte)order[isOrder]);
+                                        RAZER_NEW_CMD.Add((byte)order[orderIndex]);
                     }  else
                     {
                         RAZER_NEW_CMD.Add((byte)0);
@@ -300,17 +300,17 @@ namespace PriroZa
                     }
 
 
-                    isOrder++;
+                    orderIndex++;
 
                     if(i==10)
                     {
                         var  _segment = deviceReqDto.Segments?.FirstOrDefault(x => x.RankIndex == 1);
-                                        var _color = GetTestColorByString(_segment.Color);
+                                        var _color = GetColorByString(_segment.Color);
                         RAZER_NEW_CMD.Add(_color.R);
                         RAZER_NEW_CMD.Add(_color.G);
                         RAZER_NEW_CMD.Add(_color.B);
                         RAZER_NEW_CMD.Add((byte)1);
-                        isOrder++;
+                        orderIndex++;
                     }
 
 
@@ -320,9 +320,9 @@ namespace PriroZa
             {
                 // H6608 is set to 42 but sends 48 entries; every index after 42 is padded as
                 // black.
-                int isSegments = Num == 42?48:Num;
-            RAZER_NEW_CMD.Add((byte)(isSegments));
-                for (int i = 1; i <= isSegments; i++)
+                int segmentCount = Num == 42?48:Num;
+            RAZER_NEW_CMD.Add((byte)(segmentCount));
+                for (int i = 1; i <= segmentCount; i++)
                 {
                     // Indexes 1 to 35 get flag 1 and later ones get flag 2. With 28 segments every
                     // entry gets flag 1.
@@ -331,7 +331,7 @@ namespace PriroZa
                         var segment = deviceReqDto.Segments?.FirstOrDefault(x => x.RankIndex == i);
                         if (segment != null)
                         {
-                            var color = GetTestColorByString(segment.Color);
+                            var color = GetColorByString(segment.Color);
                             RAZER_NEW_CMD.Add(color.R);
                             RAZER_NEW_CMD.Add(color.G);
                             RAZER_NEW_CMD.Add(color.B);
@@ -350,7 +350,7 @@ namespace PriroZa
                         var segment = deviceReqDto.Segments?.FirstOrDefault(x => x.RankIndex == i);
                         if (segment != null)
                         {
-                            var color = GetTestColorByString(segment.Color);
+                            var color = GetColorByString(segment.Color);
                             RAZER_NEW_CMD.Add(color.R);
                             RAZER_NEW_CMD.Add(color.G);
                             RAZER_NEW_CMD.Add(color.B);
@@ -398,15 +398,15 @@ namespace PriroZa
         /// FromHtml throws on text it can't parse; callers catch this or have already validated the
         /// colour.
         /// </summary>
-        RGB GetTestColorByString(string colorSegment)
+        RGB GetColorByString(string colorSegment)
         {
-            System.Drawing.Color Set = System.Drawing.ColorTranslator.FromHtml(colorSegment);
+            System.Drawing.Color color = System.Drawing.ColorTranslator.FromHtml(colorSegment);
 
             var testColor = new RGB
             {
-                R = Set.R,
-                G = Set.G,
-                B = Set.B
+                R = color.R,
+                G = color.G,
+                B = color.B
             };
             return testColor;
         }

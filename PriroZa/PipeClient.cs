@@ -13,7 +13,7 @@ namespace PriroZa
     internal class PipeClient
     {
         private static NamedPipeClient clientPipe { get; set; }
-        private static Dictionary<string, string> clientResvice = new Dictionary<string, string>();
+        private static Dictionary<string, string> clientReceive = new Dictionary<string, string>();
         private string receivedString = "";
         private readonly Decoder decoder = Encoding.UTF8.GetDecoder();
         /// <summary>
@@ -22,7 +22,7 @@ namespace PriroZa
         /// </summary>
         public PipeClient(string serverName, string pipeName)
         {
-            ClosePipeName();
+            ClosePipe();
             clientPipe = new NamedPipeClient();
             // This is a large receive buffer, because a device list reply can be long.
             clientPipe.ReceiveBufferSize = 4096000;
@@ -99,7 +99,7 @@ namespace PriroZa
             clientPipe.Connect();
         }
 
-        public void ClosePipeName()
+        public void ClosePipe()
         {
             if (clientPipe != null)
             {
@@ -130,11 +130,11 @@ namespace PriroZa
             // seconds.
             for (int i = 0; i < 100; i++)//然后最多会等待5秒钟时间后返回
             {
-                lock (clientResvice)
+                lock (clientReceive)
                 {
-                    if (clientResvice.ContainsKey(ExecutionName))
+                    if (clientReceive.ContainsKey(ExecutionName))
                     {
-                        string re = clientResvice[ExecutionName];
+                        string re = clientReceive[ExecutionName];
                         if (!string.IsNullOrEmpty(re))
                         {
                             return re;
@@ -174,15 +174,15 @@ namespace PriroZa
         private void SetResultInfo(string key, string value)
         {
             if(string.IsNullOrEmpty(key)) { return; }
-            lock (clientResvice)
+            lock (clientReceive)
             {
-                if (clientResvice.ContainsKey(key))
+                if (clientReceive.ContainsKey(key))
                 {
-                    clientResvice[key] = value;
+                    clientReceive[key] = value;
                 }
                 else
                 {
-                    clientResvice.Add(key, value);
+                    clientReceive.Add(key, value);
                 }
             }
         }

@@ -107,7 +107,7 @@ namespace PriroZa
                 }
 
                 // Despite its name, isOff 0 means switch off and any other value means switch on.
-                var isOn = isOff == 0 ? false : true;
+                var isOn = isOff != 0;
 
                 var responseCode = connectDevices.ThirdControlSwitch(new DeviceReqDto()
                 {
@@ -146,7 +146,7 @@ namespace PriroZa
                     }
                 }
 
-                var isOn = isOff == 0 ? false : true;
+                var isOn = isOff != 0;
                 var responseCode = connectDevices.ControlRZSwitch(new DeviceReqDto()
                 {
                     DeviceId = deviceInfo.DeviceId,
@@ -322,7 +322,7 @@ namespace PriroZa
                     f.SkuId,
                     isUdpOnline = f.IsUdpOnline ? 1 : 0
                 }).ToList();
-                return JsonConvert.SerializeObject(deviceBaseInfos)?.ToString();
+                return JsonConvert.SerializeObject(deviceBaseInfos);
             }
             catch(Exception ex)
             {
@@ -356,7 +356,7 @@ namespace PriroZa
                         {
                             // The result is discarded; FromHtml is called only to check the colour
                             // is valid.
-                            var seColor = ColorTranslator.FromHtml(color);
+                            ColorTranslator.FromHtml(color);
                             segments.Add(new Segment() { Color = color, RankIndex = index });
                             index++;
                         }
@@ -387,8 +387,8 @@ namespace PriroZa
                                 Segments = segments,
                                 BleVersionSoft = deviceInfo.BleVersionSoft,
                                 SkuId = deviceInfo.SkuId,
-                                IsOn = deviceInfo.IsOn == 0 ? false : true,
-                                IsRZOn = deviceInfo.IsRzOn == 0 ? false : true,
+                                IsOn = deviceInfo.IsOn != 0,
+                                IsRZOn = deviceInfo.IsRzOn != 0,
                             }, deviceInfo.SegmentNums,isGradientOff);
                         }    else
                         {

@@ -60,7 +60,7 @@ namespace PriroZa
                     var sendToPipeClientInfo = new PipeSendInfo()
                     {
                         ExecutionName = executionName,
-                        DeviceName = "DeviceAllInfo",
+                        DeviceName = executionName,
                         ExecutionInfo = executionName
                     };
                     var info = Client.DoRequest(JsonSerializer.Serialize(sendToPipeClientInfo), executionName);
@@ -68,8 +68,7 @@ namespace PriroZa
                     // list and on-state caches are kept.
                     if (!String.IsNullOrEmpty(info) && info.Contains("Hostname"))
                     {
-                        List<DeviceInfoByThird> infos = JsonSerializer.Deserialize<List<DeviceInfoByThird>>(info);
-                        deviceAllInfos = infos;
+                        deviceAllInfos = JsonSerializer.Deserialize<List<DeviceInfoByThird>>(info);
                         // A fresh list means fresh on-state, so both caches start empty again.
                         isOnDevice = new List<string>();
                         isRzOnDevice = new List<string>();
@@ -198,9 +197,9 @@ namespace PriroZa
                     }
                     else
                     {
-                        colors.Add((byte)0);
-                        colors.Add((byte)0);
-                        colors.Add((byte)0);
+                        colors.Add(0);
+                        colors.Add(0);
+                        colors.Add(0);
                     }
                 }
 
@@ -293,23 +292,23 @@ namespace PriroZa
                                         RAZER_NEW_CMD.Add((byte)order[orderIndex]);
                     }  else
                     {
-                        RAZER_NEW_CMD.Add((byte)0);
-                        RAZER_NEW_CMD.Add((byte)0);
-                        RAZER_NEW_CMD.Add((byte)0);
-                                        RAZER_NEW_CMD.Add((byte)1);
+                        RAZER_NEW_CMD.Add(0);
+                        RAZER_NEW_CMD.Add(0);
+                        RAZER_NEW_CMD.Add(0);
+                                        RAZER_NEW_CMD.Add(1);
                     }
 
 
                     orderIndex++;
 
-                    if(i==10)
+                    if(i == Num)
                     {
                         var  _segment = deviceReqDto.Segments?.FirstOrDefault(x => x.RankIndex == 1);
                                         var _color = GetColorByString(_segment.Color);
                         RAZER_NEW_CMD.Add(_color.R);
                         RAZER_NEW_CMD.Add(_color.G);
                         RAZER_NEW_CMD.Add(_color.B);
-                        RAZER_NEW_CMD.Add((byte)1);
+                        RAZER_NEW_CMD.Add(1);
                         orderIndex++;
                     }
 
@@ -335,14 +334,14 @@ namespace PriroZa
                             RAZER_NEW_CMD.Add(color.R);
                             RAZER_NEW_CMD.Add(color.G);
                             RAZER_NEW_CMD.Add(color.B);
-                            RAZER_NEW_CMD.Add((byte)(1));
+                            RAZER_NEW_CMD.Add(1);
                         }
                         else
                         {
-                            RAZER_NEW_CMD.Add((byte)0);
-                            RAZER_NEW_CMD.Add((byte)0);
-                            RAZER_NEW_CMD.Add((byte)0);
-                            RAZER_NEW_CMD.Add((byte)(1));
+                            RAZER_NEW_CMD.Add(0);
+                            RAZER_NEW_CMD.Add(0);
+                            RAZER_NEW_CMD.Add(0);
+                            RAZER_NEW_CMD.Add(1);
                         }
                     }
                     else
@@ -357,11 +356,11 @@ namespace PriroZa
                         }
                         else
                         {
-                            RAZER_NEW_CMD.Add((byte)0);
-                            RAZER_NEW_CMD.Add((byte)0);
-                            RAZER_NEW_CMD.Add((byte)0);
+                            RAZER_NEW_CMD.Add(0);
+                            RAZER_NEW_CMD.Add(0);
+                            RAZER_NEW_CMD.Add(0);
                         }
-                        RAZER_NEW_CMD.Add((byte)2);
+                        RAZER_NEW_CMD.Add(2);
                     }
                 }
             }
@@ -402,13 +401,12 @@ namespace PriroZa
         {
             System.Drawing.Color color = System.Drawing.ColorTranslator.FromHtml(colorSegment);
 
-            var testColor = new RGB
+            return new RGB
             {
                 R = color.R,
                 G = color.G,
                 B = color.B
             };
-            return testColor;
         }
 
         public int ThirdControlSwitch(DeviceReqDto deviceReqDto, Boolean isOn)
